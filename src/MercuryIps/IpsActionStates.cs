@@ -1,0 +1,8 @@
+namespace PrisaDex.MercuryIps;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+internal class IpsActionStates
+{
+}
