@@ -1,6 +1,8 @@
 using System.Linq;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
+using PrisaDex.MercuryIps;
+using PrisaDex.MercuryItc;
 using Prism.Ioc;
 using Prism.Modularity;
 
@@ -20,6 +22,15 @@ namespace PrisaDex
         /// Kept so the factories can resolve new driver instances after initialization.
         /// </summary>
         private IContainerProvider container;
+
+        /// <summary>
+        /// Registers the settings views for navigation under the names that the settings ask for.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterForNavigation<MercuryItcSettingsView>("MercuryItcSettingsView");
+            containerRegistry.RegisterForNavigation<MercuryIpsSettingsView>("MercuryIpsSettingsView");
+        }
 
         /// <summary />
         public void OnInitialized(IContainerProvider containerProvider)

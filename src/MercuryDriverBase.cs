@@ -128,7 +128,7 @@ public class MercuryDriverBase : InstrumentDriverBase
         return (T)Convert.ChangeType(queryResult, typeof(T), CultureInfo.InvariantCulture);
     }
 
-    protected void Log(string message, Category category)
+    protected void Log(string message, Category category = Category.Debug)
     {
         // This reads DriverName, which throws here, so derived drivers must override DriverName
         // before anything logs.

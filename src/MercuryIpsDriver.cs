@@ -12,6 +12,7 @@ using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MercuryIps;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Attributes;
@@ -1084,7 +1085,7 @@ namespace PrisaDex
 				lastPersistentSwitchHeaterOn = PersistentSwitchHeaterOn;
 				MonitorPsuRampStatus();
 				// Query some stuff for the monitor pane...
-				var _ = Field;
+				_ = Field;
 				_ = FieldControlCurrentInAmps;
 				_ = PersistentCurrentInAmps;
 				_ = FieldSetPoint;

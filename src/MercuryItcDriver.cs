@@ -311,6 +311,36 @@ namespace PrisaDex
             return string.IsNullOrEmpty(output) ? "No changes to instrument" : output;
         }
 
+        /// <summary>
+        /// Runs at the end of a measurement, in the order that GetFinishOperationDescription lists.
+        /// A cancel through the token stops a go-to that is still waiting.
+        /// </summary>
+        private void DoFinishOperations(CancellationToken cancellationToken)
+        {
+            if (MercuryItcSettings.ApplyGoToTemperatureAtFinish &&
+                !string.IsNullOrEmpty(DefaultTemperatureSensor) &&
+                temperatureSensors.ContainsKey(DefaultTemperatureSensor))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                using (cancellationToken.Register(CancelLongRunningProcesses))
+                {
+                    GoToTemperature(MercuryItcSettings.TargetTemperatureAtFinish);
+                }
+            }
+
+            if (MercuryItcSettings.TurnOffHeatersAtFinish)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                TurnAllHeatersOff();
+            }
+        }
+
+        private T GetDeviceSimulator<T>(string uid) where T : MercuryItcDeviceSimulator
+        {
+            return Simulator.GetDevice<T>(uid);
+        }
+
         private bool ReadSystemCatalog()
         {
             ThrowIfNotConnected();

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
-using PrisaDex.MCSPlatformCommon.Interfaces;
-using PrisaDex.MCSPlatformCommon.Settings;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;

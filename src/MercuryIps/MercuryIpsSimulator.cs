@@ -1,5 +1,5 @@
 using System;
-using PrisaDex.MCSPlatformCommon.Communicators;
+using MCSPlatformCommon.Communicators;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Interfaces;

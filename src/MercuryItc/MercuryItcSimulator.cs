@@ -210,6 +210,15 @@ public partial class MercuryItcSimulator
         sensor.IsActivelyControlling = false;
     }
 
+    /// <summary>
+    /// The simulated device of type T with the given UID, such as "MB1.T1"; an unknown UID throws.
+    /// </summary>
+    public T GetDevice<T>(string uid) where T : MercuryItcDeviceSimulator
+    {
+        return SystemConfiguration.Values.OfType<T>().FirstOrDefault(device => device.Uid == uid)
+               ?? throw new KeyNotFoundException($"No simulated {typeof(T).Name} with UID \"{uid}\".");
+    }
+
     #endregion Public Methods and Operators
 
     #region Methods

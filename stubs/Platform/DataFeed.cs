@@ -1,0 +1,74 @@
+// Stand-in for the platform's MCSPlatformCommon.DataFeed: data channels that hold a driver's latest
+// readings, and the engine that collects them for recording.
+using System.ComponentModel;
+using Prism.Mvvm;
+
+namespace MCSPlatformCommon.DataFeed;
+
+public enum DataType
+{
+    Unknown,
+    String,
+    Double,
+    Field,
+    Current
+}
+
+public class DataChannel : BindableBase
+{
+    private object? value;
+
+    public DataChannel(string instrumentName, string channelName, string description, DataType dataType, int refreshTimeInMs)
+    {
+        InstrumentName = instrumentName;
+        ChannelName = channelName;
+        Description = description;
+        DataType = dataType;
+        RefreshTimeInMs = refreshTimeInMs;
+    }
+
+    public string InstrumentName { get; }
+
+    public string ChannelName { get; }
+
+    public string Description { get; }
+
+    public DataType DataType { get; private set; }
+
+    public int RefreshTimeInMs { get; }
+
+    public bool IsDefault { get; set; }
+
+    public bool IsActive { get; private set; }
+
+    public object? Value => value;
+
+    public void UpdateCurrentValue(object? newValue, DataType? dataType = null)
+    {
+        DataType = dataType ?? DataType;
+        IsActive = true;
+        this.value = newValue;
+        RaisePropertyChanged(nameof(Value));
+    }
+
+    public void SetInactiveAndClearValue()
+    {
+        IsActive = false;
+        value = null;
+        RaisePropertyChanged(nameof(Value));
+    }
+}
+
+public interface IDataFeedEngine
+{
+    void AddRange(IEnumerable<DataChannel> dataChannels);
+}
+
+public class DataFeedEngine : IDataFeedEngine
+{
+    private readonly List<DataChannel> dataChannels = new();
+
+    public IReadOnlyList<DataChannel> DataChannels => dataChannels;
+
+    public void AddRange(IEnumerable<DataChannel> channels) => dataChannels.AddRange(channels.Except(dataChannels));
+}
