@@ -1,6 +1,12 @@
 using MCSPlatformCommon.Communicators;
+using MCSPlatformCommon.DataFeed;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Settings;
+using PrisaDex;
+using PrisaDex.MLInfrastructure.Components;
 using PrisaDex.MLInfrastructure.Interfaces;
+using Prism.Ioc;
 
 namespace CaldeTia.Tests;
 
@@ -82,4 +88,45 @@ internal sealed class ManualStopwatch : IStopwatch
     public void Reset() => ElapsedMilliseconds = 0;
 
     public void Restart() => ElapsedMilliseconds = 0;
+}
+
+/// <summary>
+/// The module loaded as the platform loads it, with the platform stand-in's services and simulated
+/// communicators.
+/// </summary>
+internal sealed class LoadedModule
+{
+    public LoadedModule()
+    {
+        AutofacContainerExtension container = new();
+        container.Register<ICommunicator>(() => new Communicator { IsSimulator = true });
+        container.Register<ITimer, ManualTimer>();
+        container.Register<IStopwatch, ManualStopwatch>();
+        container.RegisterSingleton<ILoggerFacade, Logger>();
+        container.RegisterSingleton<IUserPreferences, UserPreferences>();
+        container.RegisterSingleton<IDispatcherService, DispatcherService>();
+        container.RegisterSingleton<IDataFeedEngine, DataFeedEngine>();
+        container.RegisterSingleton<IDriverRegistry, DriverRegistry>();
+        ContainerLocator.Container = container;
+        new CaldeTiaModule().OnInitialized(container);
+        Registry = container.Resolve<IDriverRegistry>();
+        UserPreferences = (UserPreferences)container.Resolve<IUserPreferences>();
+    }
+
+    public IDriverRegistry Registry { get; }
+
+    public UserPreferences UserPreferences { get; }
+
+    public MercuryItcDriver Itc() => (MercuryItcDriver)Make("MercuryItc");
+
+    public MercuryIpsDriver Ips() => (MercuryIpsDriver)Make("MercuryIps");
+
+    /// <summary>
+    /// A driver made through its registered factory with its default settings.
+    /// </summary>
+    public InstrumentDriverBase Make(string driverName)
+    {
+        DriverInfo driverInfo = Registry.Drivers.Single(info => info.DriverName == driverName);
+        return driverInfo.Factory(driverInfo.Factory(null!).GetDefaultSettings());
+    }
 }
