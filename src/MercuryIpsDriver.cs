@@ -160,6 +160,10 @@ namespace PrisaDex
 					case MercuryFieldControlState.Ok:
 					case MercuryFieldControlState.Ramping:
 					case MercuryFieldControlState.CurrentToZero:
+					case MercuryFieldControlState.Settling:
+					case MercuryFieldControlState.PersistentSwitchClosing:
+					case MercuryFieldControlState.PersistentSwitchOpening:
+					case MercuryFieldControlState.MatchingCurrent:
 					// Every state at or after Waiting in the enum counts as On. New enum members
 					// added before Waiting must get their own case, or the default throws.
 					case var _ when value >= MercuryFieldControlState.Waiting:
@@ -377,7 +381,7 @@ namespace PrisaDex
 			set
 			{
 				ThrowIfNotConnected();
-				MercuryFieldControlState = value ? MercuryFieldControlState.PersistentSwitchClosing : MercuryFieldControlState.PersistentSwitchOpening;
+				MercuryFieldControlState = value ? MercuryFieldControlState.PersistentSwitchOpening : MercuryFieldControlState.PersistentSwitchClosing;
 				// Starting the timer makes WaitingForPersistentSwitch true until
 				// RemainingPersistentSwitchWaitTime sees the wait elapse.
 				persistentSwitchStartTime = DateTime.Now;
