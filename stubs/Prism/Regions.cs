@@ -1,5 +1,6 @@
 // Stand-in for Prism's region navigation (Prism is not served here): navigation builds the view
-// registered under the requested name and hands the parameters to its view model.
+// registered under the requested name and hands the parameters to its view model; the shell that
+// would show the view in its region is the platform's and is not rebuilt.
 using System.Windows;
 using Prism.Common;
 using Prism.Ioc;
