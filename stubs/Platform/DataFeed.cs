@@ -68,7 +68,5 @@ public class DataFeedEngine : IDataFeedEngine
 {
     private readonly List<DataChannel> dataChannels = new();
 
-    public IReadOnlyList<DataChannel> DataChannels => dataChannels;
-
     public void AddRange(IEnumerable<DataChannel> channels) => dataChannels.AddRange(channels.Except(dataChannels));
 }
