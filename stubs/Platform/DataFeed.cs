@@ -20,22 +20,13 @@ public class DataChannel : BindableBase
 
     public DataChannel(string instrumentName, string channelName, string description, DataType dataType, int refreshTimeInMs)
     {
-        InstrumentName = instrumentName;
         ChannelName = channelName;
-        Description = description;
         DataType = dataType;
-        RefreshTimeInMs = refreshTimeInMs;
     }
-
-    public string InstrumentName { get; }
 
     public string ChannelName { get; }
 
-    public string Description { get; }
-
     public DataType DataType { get; private set; }
-
-    public int RefreshTimeInMs { get; }
 
     public bool IsDefault { get; set; }
 

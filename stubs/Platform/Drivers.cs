@@ -211,12 +211,11 @@ public enum DriverCategory
 
 public class DriverInfo
 {
-    public DriverInfo(string driverName, string friendlyName, Func<DeviceSettings, InstrumentDriverBase> factory, string? helpTarget)
+    public DriverInfo(string driverName, string friendlyName, Func<DeviceSettings, InstrumentDriverBase> factory)
     {
         DriverName = driverName;
         FriendlyName = friendlyName;
         Factory = factory;
-        HelpTarget = helpTarget;
     }
 
     public string DriverName { get; }
@@ -224,8 +223,6 @@ public class DriverInfo
     public string FriendlyName { get; }
 
     public Func<DeviceSettings, InstrumentDriverBase> Factory { get; }
-
-    public string? HelpTarget { get; }
 
     public DriverCategory DriverCategory { get; set; }
 }
@@ -244,7 +241,7 @@ public class DriverRegistry : IDriverRegistry
     public IEnumerable<DriverInfo> Drivers => drivers;
 
     public void Register(InstrumentDriverBase driver, Func<DeviceSettings, InstrumentDriverBase> factory, string? helpTarget) =>
-        drivers.Add(new DriverInfo(driver.DriverName, driver.FriendlyName, factory, helpTarget));
+        drivers.Add(new DriverInfo(driver.DriverName, driver.FriendlyName, factory));
 }
 
 /// <summary>

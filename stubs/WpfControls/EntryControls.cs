@@ -22,14 +22,7 @@ public class TemperatureEntryUserControl : UserControl
     public TemperatureEntryUserControl()
     {
         Content = TemperatureTextBox;
-        TemperatureTextBox.LostFocus += (_, _) => ParseText();
-        TemperatureTextBox.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter)
-            {
-                ParseText();
-            }
-        };
+        Entry.ParseOnCommit(TemperatureTextBox, ParseText);
     }
 
     public TextBox TemperatureTextBox { get; } = new();
@@ -79,14 +72,7 @@ public class GenericUnitsEntryControl : UserControl
         panel.Children.Add(unitsLabel);
         panel.Children.Add(TextBox);
         Content = panel;
-        TextBox.LostFocus += (_, _) => ParseText();
-        TextBox.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter)
-            {
-                ParseText();
-            }
-        };
+        Entry.ParseOnCommit(TextBox, ParseText);
     }
 
     public TextBox TextBox { get; } = new();
@@ -119,5 +105,23 @@ public class GenericUnitsEntryControl : UserControl
         {
             ShowValue();
         }
+    }
+}
+
+internal static class Entry
+{
+    /// <summary>
+    /// Parses the text when the box loses focus or Enter is pressed.
+    /// </summary>
+    public static void ParseOnCommit(TextBox textBox, Action parse)
+    {
+        textBox.LostFocus += (_, _) => parse();
+        textBox.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter)
+            {
+                parse();
+            }
+        };
     }
 }
