@@ -306,7 +306,7 @@ namespace PrisaDex
 				}
 
 				var fieldInTesla = value.ConvertTo(FieldUnits.Tesla);
-				var query = BuildSetQuery("SIG:FSET", $"{fieldInTesla.Value}T");
+				var query = BuildSetQuery("SIG:FSET", $"{fieldInTesla.Value.Value.ToString(CultureInfo.InvariantCulture)}T");
 				QueryAndExtract(query);
 			}
 		}
@@ -386,7 +386,7 @@ namespace PrisaDex
 				// RemainingPersistentSwitchWaitTime sees the wait elapse.
 				persistentSwitchStartTime = DateTime.Now;
 				// Last statement above assumes that if the switch is being turned on we're in ramping mode, off if we're holding.
-				persistentSwitchWaitTime = value ? persistentSwitchOffTimeInMs : persistentSwitchOnTimeInMs;
+				persistentSwitchWaitTime = value ? persistentSwitchOnTimeInMs : persistentSwitchOffTimeInMs;
 				if (IsSimulated)
 				{
 					Simulator.PersistentSwitchHeaterOn = value;
@@ -416,7 +416,7 @@ namespace PrisaDex
 					return TimeSpan.Zero;
 				var elapsed = DateTime.Now - persistentSwitchStartTime.Value;
 				// Reading this property is what ends a switch wait: it clears the start time and
-				// moves the state to Waiting. The refresh tick polls it for that reason.
+				// moves the state to Waiting. The refresh tick and the switch wait poll it for that reason.
 				if (elapsed.TotalMilliseconds >= persistentSwitchWaitTime)
 				{
 					persistentSwitchStartTime = null;
@@ -717,8 +717,9 @@ namespace PrisaDex
 					try
 					{
 						// The switch is closed on the timer thread with the token of the current
-						// go-to, so a cancel interrupts the close and is logged as a fault.
-						var token = cancellationTokenSource.Token;
+						// go-to, so a cancel interrupts the close and is logged as a fault. A go-to
+						// that has already returned leaves no token, and the close runs uncancelled.
+						var token = cancellationTokenSource?.Token ?? CancellationToken.None;
 						ClosePersistentSwitch(token);
 					}
 					catch (Exception e)
@@ -791,7 +792,7 @@ namespace PrisaDex
 			if (!WaitingForPersistentSwitch)
 				return;
 			Log("Waiting for switch transition");
-			while (WaitingForPersistentSwitch)
+			while (RemainingPersistentSwitchWaitTime > TimeSpan.Zero)
 			{
 				token.ThrowIfCancellationRequested();
 				Thread.Sleep(RefreshTimeInMs / 2);
@@ -858,13 +859,14 @@ namespace PrisaDex
 			}
 			catch (InvalidOperationException e)
 			{
-				// Only NOT_RDY raises a fault and rethrows. Other InvalidOperationExceptions are
-				// swallowed and the fault is cleared.
+				// Only NOT_RDY raises a fault. Every refusal is rethrown, and the fault is cleared
+				// only when the ramp starts.
 				if (e.Message.Contains("NOT_RDY"))
 				{
-					SetNotReadyFault(true);
-					throw new InvalidOperationException(FieldControlErrorMessage);
+					SetNotReadyFault(toZero);
+					throw new InvalidOperationException(e.Message, e);
 				}
+				throw;
 			}
 
 			ClearFault();
@@ -948,12 +950,13 @@ namespace PrisaDex
 				catch (InvalidOperationException e)
 				{
 					// Here NOT_RDY is only shown as a fault and does not throw. The state then
-					// stays whatever matching left it in.
+					// stays whatever matching left it in. Any other refusal is rethrown.
 					if (e.Message.Contains("NOT_RDY"))
 					{
-						SetNotReadyFault(true);
+						SetNotReadyFault(false);
 						return;
 					}
+					throw;
 				}
 
 				ClearFault();

@@ -219,7 +219,8 @@ public class MercuryIpsSimulator
 		on = onOff;
 		if (!on)
 		{
-			currentSetPoint = 0.0;
+			// Output off starts a new ramp to zero from the present current.
+			CurrentInAmps = 0.0;
 		}
 		// A field setpoint of about -3.141 acts as a test trigger for a quench.
 		if (FieldSetPoint.Value.HasValue && MathHelper.AreEqual(-3.141, FieldSetPoint.Value.Value, 4))
@@ -267,7 +268,8 @@ public class MercuryIpsSimulator
 			{
 				// The ramp is latched complete only when no new ramp was just started, so a
 				// setpoint equal to the output still needs one more update before it reports done.
-				currentRampCompleteLatched = !newRampStarted;
+				// A ramp already reported (status back to HOLD) is not latched again.
+				currentRampCompleteLatched = !newRampStarted && RampStatus != "HOLD";
 				newRampStarted = false;
 				return;
 			}
