@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -826,6 +827,7 @@ namespace PrisaDex
             {
                 void DisconnectMercuryItc()
                 {
+                    refreshTimer.Stop();
                     base.Connected = false;
                 }
 
@@ -1169,7 +1171,7 @@ namespace PrisaDex
             QueryAndExtract(command);
 
             // Set temperature
-            command = $"SET:DEV:{sensor.Uid}:TEMP:LOOP:TSET:{temperature.Value}";
+            command = $"SET:DEV:{sensor.Uid}:TEMP:LOOP:TSET:{temperature.Value?.ToString(CultureInfo.InvariantCulture)}";
 
             QueryAndExtract(command);
 
@@ -1207,7 +1209,7 @@ namespace PrisaDex
             }
 
             // Set ramp rate in K/min
-            string command = $"SET:DEV:{sensor.Uid}:TEMP:LOOP:RSET:{rampRateInDegreesPerMinute}";
+            string command = $"SET:DEV:{sensor.Uid}:TEMP:LOOP:RSET:{rampRateInDegreesPerMinute.ToString(CultureInfo.InvariantCulture)}";
 
             QueryAndExtract(command);
 
@@ -1230,7 +1232,7 @@ namespace PrisaDex
             QueryAndExtract(command);
 
             // Set temperature
-            command = $"SET:DEV:{sensor.Uid}:TEMP:LOOP:TSET:{temperature.Value}";
+            command = $"SET:DEV:{sensor.Uid}:TEMP:LOOP:TSET:{temperature.Value?.ToString(CultureInfo.InvariantCulture)}";
 
             QueryAndExtract(command);
 

@@ -40,13 +40,15 @@ public class ChangeSetpointDialogViewModel : ModelBase
     {
         validator = new ChangeSetpointDialogViewModelValidator();
         
-        // CanOk follows HasErrors, which validation refreshes whenever a property changes.
+        // CanOk follows HasErrors, which validation refreshes whenever a property changes; each
+        // change then raises CanExecuteChanged.
         OkCommand = new DelegateCommand(Ok, CanOk);
         CancelCommand = new DelegateCommand(Cancel);
 
         // Setting this goes through the property, so validation runs while the window is still
         // being built.
         SetPointTemperature = parameters.SetPointTemperature;
+        RampRateInKelvinPerMinute = parameters.RampRateInDegreesPerMinute;
 
         this.units = units;
         this.userPreferences = userPreferences;
@@ -86,6 +88,7 @@ public class ChangeSetpointDialogViewModel : ModelBase
             if (SetProperty(ref setPointTemperature, value))
             {
                 ValidateModel();
+                OkCommand.RaiseCanExecuteChanged();
             }
         }
     }
@@ -99,6 +102,7 @@ public class ChangeSetpointDialogViewModel : ModelBase
             if (SetProperty(ref rampRateInKelvinPerMinute, value))
             {
                 ValidateModel();
+                OkCommand.RaiseCanExecuteChanged();
             }
         }
     }

@@ -24,7 +24,7 @@ namespace PrisaDex.MercuryItc
         private readonly MercurySensor sensor;
         private string sensorName;
         /// <summary>
-        /// Stays true until a non-Controlling state is seen. It is set back to true on every
+        /// Stays true until the first control state is seen. It is set back to true on every
         /// disconnect reset.
         /// </summary>
         private bool firstConnection = true;
@@ -290,14 +290,11 @@ namespace PrisaDex.MercuryItc
                 // Momentarily Not Connected during first connection is not something we want to report to the UI so we check if this is the first time we 
                 // are seeing the ControlState and, if so, we assume its Ok. We only do this once per connection - dropping the connection this value will reset.
                 var currentControlStateString = currentControlState.GetDescription();
-                if (firstConnection && !currentControlState.Equals(TemperatureControlState.Controlling))
-                {
-                    firstConnection = false;
-                }
-
-                // While firstConnection holds, only Controlling has been seen, so it shows as
-                // "Ok".
-                var statusString = firstConnection ? "Ok" : currentControlStateString;
+                // Only the first state seen is masked, and only when it is not Controlling.
+                var statusString = firstConnection && !currentControlState.Equals(TemperatureControlState.Controlling)
+                    ? "Ok"
+                    : currentControlStateString;
+                firstConnection = false;
                 if (IsDefaultSensor)
                 {
                     // Only the default sensor sets the pane's overall status.

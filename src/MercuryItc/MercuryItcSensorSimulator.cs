@@ -27,8 +27,8 @@ namespace PrisaDex.MercuryItc
         public MercuryHeaterSimulator AssociatedHeater { get; }
 
         /// <summary>
-        /// Only sensors built with a heater count as loops. For sensors without one, HeaterPercent
-        /// throws.
+        /// Only sensors built with a heater count as loops. For sensors without one, reading
+        /// HeaterPercent throws and writing it does nothing.
         /// </summary>
         public bool IsLoop => AssociatedHeater != null;
 
@@ -54,7 +54,13 @@ namespace PrisaDex.MercuryItc
         public double HeaterPercent
         {
             get => AssociatedHeater.HeaterPercent;
-            set => AssociatedHeater.HeaterPercent = value;
+            set
+            {
+                if (IsLoop)
+                {
+                    AssociatedHeater.HeaterPercent = value;
+                }
+            }
         }
 
         public void StartGoToTemperature(Temperature temperature, double rampRateInDegreesPerMinute = MaxRampRateInDegreesPerMinute)
