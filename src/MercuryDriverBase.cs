@@ -121,10 +121,11 @@ public class MercuryDriverBase : InstrumentDriverBase
     protected T QueryAndExtract<T>(string query)
     {
         var queryResult = QueryAndExtract(query);
-        // Drops every character except digits, '-' and '.', so a reply such as "12.5K" becomes
-        // "12.5" before conversion. If nothing is left, ChangeType throws for numeric types.
-        // Conversion uses the invariant culture, so '.' is always the decimal separator.
-        queryResult = Regex.Replace(queryResult, "[^-.0-9]", string.Empty);
+        // Drops every character except digits, '-', '.' and an exponent, so a reply such as
+        // "12.5K" becomes "12.5" and "1.5E-3A" becomes "1.5E-3" before conversion. If nothing is
+        // left, ChangeType throws for numeric types. Conversion uses the invariant culture, so
+        // '.' is always the decimal separator.
+        queryResult = Regex.Replace(queryResult, "(?i)e(?![-+]?[0-9])|[^-+.0-9eE]", string.Empty);
         return (T)Convert.ChangeType(queryResult, typeof(T), CultureInfo.InvariantCulture);
     }
 

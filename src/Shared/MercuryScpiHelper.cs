@@ -109,9 +109,10 @@ public static class MercuryScpiHelper
     {
         try
         {
-            // The first run of letters, % or ° is taken as the units; e.g. "290.5K" gives (290.5,
-            // "K").
-            Match match = Regex.Match(response, "(?i)[a-z%°]+");
+            // The first run of letters, % or ° that is not followed by digits is taken as the units,
+            // so an exponent is kept; e.g. "290.5K" gives (290.5, "K") and "1.5E-3K" gives
+            // (0.0015, "K").
+            Match match = Regex.Match(response, "(?i)[a-z%°]+(?![-+]?[0-9])");
             string units = match.Value;
             // Parsing uses the invariant culture, so the decimal point is always '.' whatever the
             // machine's locale.
@@ -138,7 +139,7 @@ public static class MercuryScpiHelper
     {
         try
         {
-            Match match = Regex.Match(response, "(?i)[a-z%°]+");
+            Match match = Regex.Match(response, "(?i)[a-z%°]+(?![-+]?[0-9])");
             string units = match.Value;
             string absContent = response.Replace(units, string.Empty);
             return absContent;

@@ -1,7 +1,12 @@
+using System.Globalization;
+using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
 using PrisaDex;
 using PrisaDex.MercuryIps;
+using PrisaDex.MercuryItc;
 using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Components;
 using PrisaDex.MLInfrastructure.Enums;
 
 namespace CaldeTia.Tests;
@@ -111,6 +116,87 @@ public class DriverTests
 
         Assert.Throws<InvalidOperationException>(() => itc.GetAssociatedSensor("MB0.H1"));
         Assert.Throws<InvalidOperationException>(() => itc.GetAssociatedHeater("MB1.T1"));
+    }
+
+    [Fact]
+    public void ItcSendsSetpointsAndRatesWithAPointWhateverTheCulture()
+    {
+        MercuryItcSimulator simulator = new(new MercuryItcSettings(), new ManualTimer());
+        ScriptedCommunicator link = new(query => query switch
+        {
+            "READ:SYS:CAT" => MercuryItcSimulator.BuildSystemCatalog(simulator.SystemConfiguration),
+            _ when query.EndsWith(":SIG:TEMP") => $"STAT:{query[5..]}:290.0000K",
+            _ when query.StartsWith("READ:") => simulator.GetDeviceDescription(query),
+            _ => $"STAT:{query}:VALID"
+        });
+        MercuryItcDriver itc = new(link, new ManualTimer(), () => new MercuryItcSettings(), null!, new DataFeedEngine(), new Logger(),
+            new UserPreferences(), new DispatcherService()) { Settings = new MercuryItcSettings() };
+        Connection.MarkConnected(itc);
+        Connection.Run(itc, "ReadSystemCatalog");
+
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            itc.StartGoToTemperature("MB0.H1", Temperature.Kelvin(4.5), 2.5);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        }
+
+        Assert.Contains("SET:DEV:MB1.T1:TEMP:LOOP:RSET:2.5", link.Queries);
+        Assert.Contains("SET:DEV:MB1.T1:TEMP:LOOP:TSET:4.5", link.Queries);
+    }
+
+    [Fact]
+    public void IpsGoToFieldOpensTheSwitchRampsAndClosesItOnTheNextTick()
+    {
+        ScriptedIps supply = new();
+        ManualTimer refreshTimer = new();
+        MercuryIpsDriver ips = Connection.Ips(supply, refreshTimer);
+        Assert.Equal(9.25, ips.FieldConstantInAmpsPerTesla);
+
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            ips.FieldSetPoint = Field.Tesla(0.25);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        }
+
+        Assert.Equal("0.25T", supply.Values["SIG:FSET"]);
+
+        // No refresh tick runs meanwhile: the switch waits end by themselves.
+        Assert.True(Task.Run(() => ips.GoToField(Field.Tesla(0.1))).Wait(TimeSpan.FromSeconds(20)));
+        Assert.Equal("ON", supply.Values["SIG:SWHT"]);
+        Assert.Equal(100, ips.PersistentSwitchWaitTime);
+        Assert.Equal("0.1", supply.Values["SIG:FSET"]);
+
+        // The go-to has returned; the next tick closes the switch and ramps the leads to zero.
+        Assert.True(Task.Run(() => refreshTimer.Fire()).Wait(TimeSpan.FromSeconds(20)));
+        Assert.Equal("OFF", supply.Values["SIG:SWHT"]);
+        Assert.Equal(200, ips.PersistentSwitchWaitTime);
+        Assert.Equal(MercuryFieldControlState.Ok, ips.MercuryFieldControlState);
+        Assert.False(ips.MonitorPaneTemplate.StatusIsFault);
+    }
+
+    [Fact]
+    public void IpsRampCommandsThatTheSupplyRefusesFailTheOperation()
+    {
+        ScriptedIps supply = new();
+        MercuryIpsDriver ips = Connection.Ips(supply, new ManualTimer(), usePersistentSwitch: false);
+
+        supply.Refusals["ACTN:RTOS"] = "NOT_RDY";
+        var notReady = Assert.Throws<InvalidOperationException>(() => ips.StartCurrentRamp(5));
+        Assert.Contains("NOT_RDY", notReady.Message);
+        Assert.Contains("(RTOS)", ips.MonitorPaneTemplate.Status);
+
+        supply.Refusals["ACTN:RTOS"] = "DENIED";
+        Assert.Throws<InvalidOperationException>(() => ips.StartCurrentRamp(5));
+        Assert.Throws<InvalidOperationException>(() => ips.StartGoToField(Field.Tesla(0.5)));
+        Assert.True(ips.MonitorPaneTemplate.StatusIsFault);
     }
 
     [Fact]

@@ -1,9 +1,11 @@
+using System.Reflection;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Settings;
 using PrisaDex;
+using PrisaDex.MercuryIps;
 using PrisaDex.MLInfrastructure.Components;
 using PrisaDex.MLInfrastructure.Interfaces;
 using Prism.Ioc;
@@ -129,4 +131,73 @@ internal sealed class LoadedModule
         DriverInfo driverInfo = Registry.Drivers.Single(info => info.DriverName == driverName);
         return driverInfo.Factory(driverInfo.Factory(null!).GetDefaultSettings());
     }
+}
+
+/// <summary>
+/// An iPS on the real-instrument path: each SET is kept and read back, every ramp is over by the
+/// second ACTN read, and the commands named in Refusals are refused with the given reply.
+/// </summary>
+internal sealed class ScriptedIps
+{
+    private const string Device = "DEV:GRPZ:PSU:";
+
+    public Dictionary<string, string> Values { get; } = new()
+    {
+        ["ACTN"] = "HOLD", ["SIG:SWHT"] = "OFF", ["SWONT"] = "100", ["SWOFT"] = "200", ["ATOB"] = "9.2500E+00A/T",
+        ["SIG:CURR"] = "0.0000A", ["SIG:PCUR"] = "0.0000A", ["SIG:FLD"] = "0.0000T", ["SIG:PFLD"] = "0.0000T", ["SIG:FSET"] = "0.0000T"
+    };
+
+    public Dictionary<string, string> Refusals { get; } = new();
+
+    public string Reply(string query)
+    {
+        string body = query[(query.IndexOf(':') + 1)..].TrimEnd('?');
+        string verb = body[Device.Length..];
+        if (query.StartsWith("SET:"))
+        {
+            string status = Refusals.GetValueOrDefault(verb, "VALID");
+            if (status == "VALID")
+            {
+                Values[verb[..verb.LastIndexOf(':')]] = verb[(verb.LastIndexOf(':') + 1)..];
+            }
+
+            return $"STAT:{query}:{status}";
+        }
+
+        string value = Values[verb];
+        if (verb == "ACTN")
+        {
+            Values[verb] = "HOLD";
+        }
+
+        return $"STAT:{body}:{value}";
+    }
+}
+
+/// <summary>
+/// The drivers' Connected setters also name WPF (their error dialogs), which does not load here: these set
+/// the platform's connection flag and run the drivers' own connect steps by name.
+/// </summary>
+internal static class Connection
+{
+    public static MercuryIpsDriver Ips(ScriptedIps supply, ITimer refreshTimer, bool usePersistentSwitch = true)
+    {
+        MercuryIpsDriver ips = new(new ScriptedCommunicator(supply.Reply), refreshTimer, () => new MercuryIpsSettings(), null!,
+            new DataFeedEngine(), new Logger(), new UserPreferences(), new DispatcherService())
+        {
+            Settings = new MercuryIpsSettings { UsePersistentSwitch = usePersistentSwitch }
+        };
+        ips.MonitorPaneTemplate = new MonitorPaneTemplate(ips, new ManualTimer());
+        Run(ips, "InstantiateDataChannels");
+        MarkConnected(ips);
+        Run(ips, "OnConnectedComplete");
+        refreshTimer.Start();
+        return ips;
+    }
+
+    public static void MarkConnected(InstrumentDriverBase driver) =>
+        typeof(InstrumentDriverBase).GetField("connected", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(driver, true);
+
+    public static void Run(object driver, string methodName) =>
+        driver.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name.Contains(methodName)).Invoke(driver, null);
 }

@@ -52,6 +52,8 @@ public class ScpiTests
         Assert.Equal(290.5, MercuryScpiHelper.ResolveTemperature("290.5K").Value);
         Assert.Equal(TemperatureUnits.Centigrade, MercuryScpiHelper.ResolveTemperature("17C").Units);
         Assert.Equal(-3.5, MercuryScpiHelper.ResolveTemperature("-3.5°C").Value);
+        Assert.Equal(0.0015, MercuryScpiHelper.ResolveTemperature("1.5E-3K").Value);
+        Assert.Equal((250.0, string.Empty), MercuryScpiHelper.ResolveStringValueWithUnits("2.5e+2"));
         Assert.Throws<ArgumentException>(() => MercuryScpiHelper.ResolveTemperature("290F"));
         Assert.Throws<ArgumentException>(() => MercuryScpiHelper.ResolveTemperature("K"));
     }

@@ -66,9 +66,12 @@ public class SettingsAndDialogTests
         ChangeSetpointDialogViewModel viewModel = new(new ChangeSetpointDialogParameters(Temperature.Kelvin(10)),
             TemperatureUnits.Kelvin, new UserPreferences());
         Assert.True(viewModel.OkCommand.CanExecute());
+        int canExecuteChanges = 0;
+        viewModel.OkCommand.CanExecuteChanged += (_, _) => canExecuteChanges++;
 
         viewModel.SetPointTemperature = null;
         Assert.False(viewModel.OkCommand.CanExecute());
+        Assert.Equal(1, canExecuteChanges);
 
         viewModel.SetPointTemperature = Temperature.Kelvin(20);
         Assert.True(viewModel.OkCommand.CanExecute());

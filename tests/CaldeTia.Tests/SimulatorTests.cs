@@ -52,6 +52,19 @@ public class SimulatorTests
     }
 
     [Fact]
+    public void ItcSensorWithoutAHeaterStartsAndRefreshes()
+    {
+        MercuryItcSensorSimulator sensor = new("DEV:DB8.T1:TEMP", "STAT:DEV:DB8.T1:TEMP:NICK:Probe_DB8:SIG:TEMP:1.2022K",
+            new MercuryItcSettings { SimulatorInitialTemperature = 4 }, 500);
+
+        sensor.InitializeSimulatorValues();
+        sensor.RefreshDeviceSimulation();
+
+        Assert.False(sensor.IsLoop);
+        Assert.Equal(4, sensor.ActualTemperature);
+    }
+
+    [Fact]
     public void ItcSimulatorCoolsNoLowerThanItsBaseTemperature()
     {
         ManualTimer timer = new();
@@ -83,6 +96,11 @@ public class SimulatorTests
         Assert.Equal(1.0, simulator.PersistentField.Value!.Value, 9);
         Assert.True(simulator.QueryCurrentRampDone());
         Assert.Equal("HOLD", simulator.RampStatus);
+
+        // Output off ramps the held current down from where it is.
+        simulator.ConfigureOutput(false);
+        stopwatch.ElapsedMilliseconds = 5000;
+        Assert.Equal(8.25, simulator.CurrentInAmps, 9);
     }
 
     [Fact]
