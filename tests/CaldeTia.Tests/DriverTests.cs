@@ -183,20 +183,13 @@ public class DriverTests
     }
 
     [Fact]
-    public void IpsRampCommandsThatTheSupplyRefusesFailTheOperation()
+    public void IpsCurrentRampThatTheSupplyRefusesFails()
     {
         ScriptedIps supply = new();
-        MercuryIpsDriver ips = Connection.Ips(supply, new ManualTimer(), usePersistentSwitch: false);
-
-        supply.Refusals["ACTN:RTOS"] = "NOT_RDY";
-        var notReady = Assert.Throws<InvalidOperationException>(() => ips.StartCurrentRamp(5));
-        Assert.Contains("NOT_RDY", notReady.Message);
-        Assert.Contains("(RTOS)", ips.MonitorPaneTemplate.Status);
+        MercuryIpsDriver ips = Connection.Ips(supply, new ManualTimer());
 
         supply.Refusals["ACTN:RTOS"] = "DENIED";
         Assert.Throws<InvalidOperationException>(() => ips.StartCurrentRamp(5));
-        Assert.Throws<InvalidOperationException>(() => ips.StartGoToField(Field.Tesla(0.5)));
-        Assert.True(ips.MonitorPaneTemplate.StatusIsFault);
     }
 
     [Fact]

@@ -180,12 +180,12 @@ internal sealed class ScriptedIps
 /// </summary>
 internal static class Connection
 {
-    public static MercuryIpsDriver Ips(ScriptedIps supply, ITimer refreshTimer, bool usePersistentSwitch = true)
+    public static MercuryIpsDriver Ips(ScriptedIps supply, ITimer refreshTimer)
     {
         MercuryIpsDriver ips = new(new ScriptedCommunicator(supply.Reply), refreshTimer, () => new MercuryIpsSettings(), null!,
             new DataFeedEngine(), new Logger(), new UserPreferences(), new DispatcherService())
         {
-            Settings = new MercuryIpsSettings { UsePersistentSwitch = usePersistentSwitch }
+            Settings = new MercuryIpsSettings()
         };
         ips.MonitorPaneTemplate = new MonitorPaneTemplate(ips, new ManualTimer());
         Run(ips, "InstantiateDataChannels");
